@@ -140,7 +140,7 @@ namespace AsmImporter
 				{
 					if(t.IsClass || t.IsInterface  || t.IsEnum || t.IsValueType)
 					{
-						if(t.IsNestedPrivate || t.IsNestedPublic)
+						if(t.IsNested)
 							//write nested types later
 							continue;
 

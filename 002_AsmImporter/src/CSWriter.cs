@@ -464,6 +464,10 @@ namespace AsmImporter
 			Type[] typeArguments = mi.GetGenericArguments();
 			foreach(Type param in typeArguments)
 			{
+				if(s != string.Empty)
+				{
+					s+=", ";
+				}
 				s+=param;
 			}
 			return "<" + s +">";
