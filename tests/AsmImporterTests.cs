@@ -78,7 +78,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void DeclaresEachKindOfType()
+		public void DeclaresEachKindOfTypeAndMember()
 		{
 			string output = Run(fixtures);
 			Assert.Contains("public enum Color\n\t{\n\t\tRed, \n\t\tGreen, \n\t}", output);
@@ -89,12 +89,6 @@ namespace Tests
 			Assert.Contains("public class Box<T>: Object where T: class,new()\n", output);
 			Assert.Contains("\n\t\tinternal class Hidden: Object\n", output);
 			Assert.Equal(output.IndexOf("class Hidden"), output.LastIndexOf("class Hidden"));
-		}
-
-		[Fact]
-		public void DeclaresEachKindOfMember()
-		{
-			string output = Run(fixtures);
 			Assert.Contains("public Void Swap<A, B>(ref A a, B[,] b)\n", output);
 			Assert.Contains("public Int32 Size\n\t\t{\n\t\t\tget;\n\t\t\tset;\n\t\t}", output);
 			Assert.Contains("public event EventHandler Changed\n\t\t{\n\t\t\tadd{}\n\t\t\tremove{}\n\t\t}", output);
