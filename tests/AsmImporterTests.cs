@@ -21,6 +21,8 @@ namespace Fixtures
 		public int Size { get; set; }
 		public event EventHandler Changed { add { } remove { } }
 		internal class Hidden { }
+		public enum Kind { One }
+		internal struct Pair { }
 	}
 }
 
@@ -85,10 +87,13 @@ namespace Tests
 			Assert.Contains("public interface IShape\n", output);
 			Assert.Contains("public struct Point\n", output);
 			Assert.Contains("public abstract class Shape: Object, IShape\n", output);
+			Assert.Contains("public abstract Double Area()\n", output);
 			Assert.Contains("public sealed class Square: Shape, IDisposable\n", output);
 			Assert.Contains("public class Box<T>: Object where T: class,new()\n", output);
 			Assert.Contains("\n\t\tinternal class Hidden: Object\n", output);
 			Assert.Equal(output.IndexOf("class Hidden"), output.LastIndexOf("class Hidden"));
+			Assert.Contains("\n\t\tpublic enum Kind\n", output);
+			Assert.Contains("\n\t\tinternal struct Pair\n", output);
 			Assert.Contains("public Void Swap<A, B>(ref A a, B[,] b)\n", output);
 			Assert.Contains("public Int32 Size\n\t\t{\n\t\t\tget;\n\t\t\tset;\n\t\t}", output);
 			Assert.Contains("public event EventHandler Changed\n\t\t{\n\t\t\tadd{}\n\t\t\tremove{}\n\t\t}", output);

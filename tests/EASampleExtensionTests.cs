@@ -12,10 +12,9 @@ namespace Tests
             return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..", project, "bin/Debug/net48"));
         }
 
-        [Fact]
-        public void EchoesTheIdAndLoadsTheInteropThroughItsOwnResolver()
+        private static string Run(string arguments, out int exitCode)
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildFolder("001_EASampleExtension"), "EASampleExtension.exe") + "\" 1234");
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildFolder("001_EASampleExtension"), "EASampleExtension.exe") + "\" " + arguments);
             start.WorkingDirectory = BuildFolder("stubs/Interop.EA");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.UseShellExecute = false;
@@ -24,10 +23,22 @@ namespace Tests
             {
                 string output = program.StandardOutput.ReadToEnd();
                 program.WaitForExit();
-                Assert.Equal("1234", output.Split('\n')[0]);
-                Assert.Contains("DllNotFoundException", output);
-                Assert.Equal(0, program.ExitCode);
+                exitCode = program.ExitCode;
+                return output;
             }
+        }
+
+        [Fact]
+        public void EchoesTheIdAndLoadsTheInteropThroughItsOwnResolver()
+        {
+            int exitCode;
+            string output = Run("1234", out exitCode);
+            Assert.Equal("1234", output.Split('\n')[0]);
+            Assert.Contains("DllNotFoundException", output);
+            Assert.Equal(0, exitCode);
+            // with no id there is nothing to search for
+            Assert.Equal("", Run("", out exitCode));
+            Assert.Equal(0, exitCode);
         }
     }
 }

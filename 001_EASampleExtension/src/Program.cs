@@ -34,7 +34,7 @@ internal class Program
                                         "Invalid assembly name arguments passed to domain_AssemblyResolve");
 
         var assemblyName = assemblyNameInfo[0];
-        var assemblyVer = new Version(assemblyNameInfo[1].Substring(9));
+        var assemblyVer = assemblyNameInfo.Length > 1 ? new Version(assemblyNameInfo[1].Substring(9)) : null;
 
         Assembly myAssembly = null;
 
@@ -64,10 +64,10 @@ internal class Program
             {
                 Console.WriteLine(arg);
             }
+            var search = "Sparx.EA.App:" + args[0];
+            var test = new EASampleExtension.EALoader();
+            test.run(search);
         }
-        var search = "Sparx.EA.App:" + args[0];
-        var test = new EASampleExtension.EALoader();
-        test.run(search);
     }
 }
 

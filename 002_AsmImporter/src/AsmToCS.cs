@@ -99,6 +99,7 @@ namespace AsmImporter
 			}
 			catch
 			{
+				Console.Out.WriteLine("FAIL");
 				return false;
 			}
 		}

@@ -216,7 +216,7 @@ namespace AsmImporter
 			nested_types = type.GetNestedTypes(BindingFlags.Public|BindingFlags.Static);
 			foreach(Type t in nested_types)
 			{
-				if(t.IsClass || t.IsInterface)
+				if(t.IsClass || t.IsInterface || t.IsEnum || t.IsValueType)
 					WriteClass(t);
 			}
 
@@ -224,7 +224,7 @@ namespace AsmImporter
 			nested_types = type.GetNestedTypes(BindingFlags.NonPublic|BindingFlags.Static);
 			foreach(Type t in nested_types)
 			{
-				if(t.IsClass || t.IsInterface)
+				if(t.IsClass || t.IsInterface || t.IsEnum || t.IsValueType)
 					WriteClass(t);
 			}
 
@@ -270,7 +270,7 @@ namespace AsmImporter
 			string abs =mi.IsAbstract?"abstract ":string.Empty;
 			string stat = mi.IsStatic?"static ":string.Empty;
 			string final = mi.IsFinal?"sealed ":string.Empty;
-			string virt = mi.IsVirtual?"virtual ":string.Empty;
+			string virt = (mi.IsVirtual && !mi.IsAbstract)?"virtual ":string.Empty;
 
 			decl = GetVisibility(mi) + stat + final + virt + abs;
 
@@ -340,7 +340,7 @@ namespace AsmImporter
 			}
 
 			string decl;
-			decl = GetVisibility(ci) + name + "(" + WriteParameters(ci.GetParameters())+")" ;
+			decl = (ci.IsStatic?"static ":GetVisibility(ci)) + name + "(" + WriteParameters(ci.GetParameters())+")" ;
 
 			WriteLine(decl);
 			OpenBlock();
@@ -414,7 +414,7 @@ namespace AsmImporter
 			}
 
 			if(type.FullName != null && type.Namespace != null &&
-			   type.Namespace.StartsWith("<") && type.Namespace.EndsWith("<"))
+			   type.Namespace.StartsWith("<") && type.Namespace.EndsWith(">"))
 			{
 				//weird case
 				name = SafeTypeName(type.FullName);
