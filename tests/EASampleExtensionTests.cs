@@ -14,7 +14,7 @@ namespace Tests
 
         private static string Run(string arguments, out int exitCode)
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildFolder("001_EASampleExtension"), "EASampleExtension.exe") + "\" " + arguments);
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildFolder("EASampleExtension"), "EASampleExtension.exe") + "\" " + arguments);
             start.WorkingDirectory = BuildFolder("stubs/Interop.EA");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.UseShellExecute = false;
