@@ -4,8 +4,6 @@ using System.Reflection;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Console = System.Console;
-using ConsoleColor = System.ConsoleColor;
 
 internal class Program
 {
@@ -15,8 +13,8 @@ internal class Program
 
         try
         {
-            string file = Directory.GetCurrentDirectory();
-            assembly = Assembly.LoadFile(file + @"\interop.ea.dll");
+            string directory = Directory.GetCurrentDirectory();
+            assembly = Assembly.LoadFile(directory + @"\interop.ea.dll");
         }
         catch
         {
