@@ -12,7 +12,7 @@ namespace AsmImporter
 		[STAThread]
 		static void Main(string[] args)
 		{
-			AsmToCS myapp = new AsmToCS(args);
+			new AsmToCS(args);
 		}
 
 		public AsmToCS(string[] args)
